@@ -1,0 +1,9 @@
+namespace MSSQLLoader
+{
+    public enum InvokeType
+    {
+        EventRaiser,
+        FileDownloadFailedRaiser,
+        CalculatingFileNrRaiser
+    }
+}
