@@ -1,0 +1,63 @@
+using System.IO;
+using ManageMSSQLDatabase;
+using Xunit;
+
+namespace Tests
+{
+    public class ManageDatabaseTests
+    {
+        private static readonly byte[] m_Content = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11 };
+
+        [Fact]
+        public void BackupWritesTheDatabaseToTheFileAndResetsProgress()
+        {
+            string server = TestHost.Install("BACKUPTEST", "sa-pw", "Sales", m_Content);
+            string file = Path.GetTempFileName();
+            var manageDatabase = new ManageDatabase();
+            Assert.True(manageDatabase.ConnectWithMSSQLAuthentication(server, "sa", "sa-pw"));
+
+            Assert.True(manageDatabase.Backup(file, "Sales", false));
+
+            Assert.Equal(m_Content, File.ReadAllBytes(file));
+            Assert.Equal(0, manageDatabase.ProgressValue);
+        }
+
+        [Fact]
+        public void RestoreReplacesTheDatabaseWithTheBackup()
+        {
+            string server = TestHost.Install("RESTORETEST", "sa-pw", "Sales", m_Content);
+            string file = Path.GetTempFileName();
+            var manageDatabase = new ManageDatabase();
+            manageDatabase.ConnectWithMSSQLAuthentication(server, "sa", "sa-pw");
+            manageDatabase.Backup(file, "Sales", false);
+            string database = Path.Combine(TestHost.InstanceFolder("RESTORETEST"), "Sales.mdf");
+            File.WriteAllBytes(database, new byte[] { 42 });
+
+            Assert.True(manageDatabase.Restore(file, server + "\\Sales"));
+
+            Assert.Equal(m_Content, File.ReadAllBytes(database));
+        }
+
+        [Fact]
+        public void CreatingUserLeavesALoginThatConnectsWithItsPassword()
+        {
+            string server = TestHost.Install("USERTEST", "sa-pw", "Sales", m_Content);
+            var manageDatabase = new ManageDatabase();
+            manageDatabase.ConnectWithMSSQLAuthentication(server, "sa", "sa-pw");
+            Assert.True(manageDatabase.CreateDatabase("Sales"));
+
+            Assert.True(manageDatabase.CreatingUser("app", "app-pw"));
+
+            Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(server, "app", "app-pw"));
+        }
+
+        [Fact]
+        public void ConnectWithMSSQLAuthenticationFailsForAnEmptyOrWrongPassword()
+        {
+            string server = TestHost.Install("CONNECTTEST", "sa-pw");
+
+            Assert.False(new ManageDatabase().ConnectWithMSSQLAuthentication(server, "sa", string.Empty));
+            Assert.False(new ManageDatabase().ConnectWithMSSQLAuthentication(server, "sa", "wrong"));
+        }
+    }
+}
