@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -61,6 +64,81 @@ namespace Tests
             }
 
             return Environment.MachineName + "\\" + pInstance;
+        }
+    }
+
+    /// <summary>
+    /// A download site of the test on 127.0.0.1: it serves the content under any name ending in
+    /// .exe, a chunk every 50 ms when chunked, and answers 404 to everything without content.
+    /// </summary>
+    internal sealed class TestSite : IDisposable
+    {
+        private readonly HttpListener m_Listener = new HttpListener();
+        private readonly byte[] m_Content;
+        private readonly int m_ChunkSize;
+
+        public TestSite(byte[] pContent, int pChunkSize = int.MaxValue)
+        {
+            m_Content = pContent;
+            m_ChunkSize = pChunkSize;
+            var portFinder = new TcpListener(IPAddress.Loopback, 0);
+            portFinder.Start();
+            Url = "http://127.0.0.1:" + ((IPEndPoint)portFinder.LocalEndpoint).Port + "/";
+            portFinder.Stop();
+            m_Listener.Prefixes.Add(Url);
+            m_Listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public string Url { get; private set; }
+
+        private void Serve()
+        {
+            while (m_Listener.IsListening)
+            {
+                try
+                {
+                    HttpListenerContext context = m_Listener.GetContext();
+                    ThreadPool.QueueUserWorkItem(pState => Answer(context));
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+            }
+        }
+
+        private void Answer(HttpListenerContext pContext)
+        {
+            try
+            {
+                if (m_Content == null || !pContext.Request.Url.AbsolutePath.EndsWith(".exe"))
+                {
+                    pContext.Response.StatusCode = 404;
+                }
+                else
+                {
+                    pContext.Response.ContentLength64 = m_Content.Length;
+
+                    for (int sent = 0; pContext.Request.HttpMethod == "GET" && sent < m_Content.Length; sent += m_ChunkSize)
+                    {
+                        pContext.Response.OutputStream.Write(m_Content, sent, Math.Min(m_ChunkSize, m_Content.Length - sent));
+                        pContext.Response.OutputStream.Flush();
+                        Thread.Sleep(m_ChunkSize < m_Content.Length ? 50 : 0);
+                    }
+                }
+
+                pContext.Response.Close();
+            }
+            catch (Exception)
+            {
+                // The client went away, as Stop does.
+            }
+        }
+
+        public void Dispose()
+        {
+            m_Listener.Close();
         }
     }
 }
