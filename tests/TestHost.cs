@@ -18,7 +18,7 @@ namespace Tests
     {
         public static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
 
-        public static readonly string StandInDir = Path.Combine(Path.GetTempPath(), "standin-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string StandInDir = Path.Combine(Path.GetTempPath(), "standin-tests-" + Process.GetCurrentProcess().Id);
 
         static TestHost()
         {
