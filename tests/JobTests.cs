@@ -27,6 +27,15 @@ namespace Tests
             string config = File.ReadAllText(Path.Combine(TestHost.Dir, "mssqlinstall", "2014", "InstallationParams.xml"));
             File.WriteAllText(Path.Combine(folder, "InstallationParams.xml"), config.Replace("http://localhost:8014/", pSite.Url));
 
+            AddStubsToPath();
+            return TestHost.Run("MSSQLLoader.exe", pArguments + " /EN /DownloadFolder \"" + m_DownloadFolder + "\"", m_DownloadFolder + "-run");
+        }
+
+        /// <summary>
+        /// Puts the repository's stubs/ (netsh) first on PATH.
+        /// </summary>
+        private static void AddStubsToPath()
+        {
             string stubs = TestHost.Dir;
             while (!File.Exists(Path.Combine(stubs, "stubs", "netsh")))
             {
@@ -34,7 +43,6 @@ namespace Tests
             }
 
             Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
-            return TestHost.Run("MSSQLLoader.exe", pArguments + " /EN /DownloadFolder \"" + m_DownloadFolder + "\"", m_DownloadFolder + "-run");
         }
 
         [Fact]
@@ -75,49 +83,108 @@ namespace Tests
         }
 
         [Fact]
+        public void BackupWritesTheDatabaseToTheFile()
+        {
+            var content = new byte[] { 7, 6, 5, 4, 3, 2, 1 };
+            TestHost.Install("JOBBACKUP", "pw", "Sales", content);
+            string file = Path.Combine(Path.GetTempPath(), "backup-" + Guid.NewGuid().ToString("N") + ".bak");
+
+            // The loader then shows its result in a message box, which the test closes.
+            using (System.Diagnostics.Process loader = TestHost.Start("MSSQLLoader.exe", "/Backup /Instance JOBBACKUP /DbUser sa /DbUserPwd pw /FilePath \"" + file + "\" /Db Sales"))
+            {
+                for (int i = 0; i < 600 && !(File.Exists(file) && new System.IO.FileInfo(file).Length == content.Length); i++)
+                {
+                    Thread.Sleep(100);
+                }
+
+                loader.Kill();
+            }
+
+            Assert.Equal(content, File.ReadAllBytes(file));
+        }
+
+        [Fact]
+        public void InstallWizardDownloadsAndRunsTheSetupAfterTheLicenceIsAccepted()
+        {
+            using (var site = new TestSite(m_Setup, 1000))
+            {
+                AppDomain domain = RunWizard("WIZARDINSTALL", site.Url);
+
+                Assert.True(File.Exists(Path.Combine(m_DownloadFolder, "SQLEXPR_ENU.exe")));
+                Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(Environment.MachineName + "\\WIZARDINSTALL", "sa", "pw"));
+                Assert.Contains("name=MSSQLWIZARDINSTALL", File.ReadAllText(Path.Combine(TestHost.StandInDir, "netsh.log")));
+                Assert.Equal(FailState.InstallationComplete, domain.GetData("state"));
+            }
+        }
+
+        [Fact]
         public void UninstallWizardRunsToTheFinishPage()
         {
             TestHost.Install("WIZARD", "pw");
             Directory.CreateDirectory(m_DownloadFolder);
             File.WriteAllBytes(Path.Combine(m_DownloadFolder, "SQLEXPR_ENU.exe"), m_Setup);
 
-            // The wizard's handlers stay on the static progress event, so it runs in a domain of
-            // its own.
-            AppDomain domain = AppDomain.CreateDomain("wizard", null, AppDomain.CurrentDomain.SetupInformation);
-            domain.SetData("folder", m_DownloadFolder);
-            domain.DoCallBack(RunUninstallWizard);
+            AppDomain domain = RunWizard("WIZARD", null);
 
             Assert.Equal(true, domain.GetData("isFinishShown"));
             Assert.Equal(FailState.InstallationComplete, domain.GetData("state"));
             Assert.False(Directory.Exists(TestHost.InstanceFolder("WIZARD")));
-            AppDomain.Unload(domain);
         }
 
         /// <summary>
-        /// Opens the uninstall wizard as Program does, clicks Next once and closes it when the
-        /// finish page shows.
+        /// Runs the wizard for an install from the site, or for an uninstall without one. Its
+        /// handlers stay on the static progress event, so it runs in a domain of its own.
         /// </summary>
-        private static void RunUninstallWizard()
+        private AppDomain RunWizard(string pInstance, string pSiteUrl)
         {
+            AddStubsToPath();
+            AppDomain domain = AppDomain.CreateDomain(pInstance, null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("instance", pInstance);
+            domain.SetData("url", pSiteUrl ?? "http://127.0.0.1:9/");
+            domain.SetData("folder", m_DownloadFolder);
+            domain.DoCallBack(RunWizardInDomain);
+            return domain;
+        }
+
+        /// <summary>
+        /// Opens the wizard as Program does and goes through it as a user: Next on the info page,
+        /// the licence accepted, and closes it on the finish page or when the install thread ends.
+        /// </summary>
+        private static void RunWizardInDomain()
+        {
+            AppDomain current = AppDomain.CurrentDomain;
             ControlSystem.MsSqlVersion = "2014";
             ControlSystem.Region = SqlLanguages.En;
-            ControlSystem.Download32En = ControlSystem.Download64En = "http://127.0.0.1:9/SQLEXPR_ENU.exe";
-            ControlSystem.TargetDirectoryPath = (string)AppDomain.CurrentDomain.GetData("folder");
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            var loader = new MsSqlLoader("WIZARD", false);
+            ControlSystem.Download32En = ControlSystem.Download64En = current.GetData("url") + "SQLEXPR_ENU.exe";
+            ControlSystem.TargetDirectoryPath = (string)current.GetData("folder");
+            Environment.CurrentDirectory = current.BaseDirectory;
+            string instance = (string)current.GetData("instance");
+            MsSqlLoader loader = current.GetData("url").ToString().EndsWith(":9/") ? new MsSqlLoader(instance, false) : new MsSqlLoader(instance, "pw", false);
 
             var thread = new Thread(() =>
             {
-                var viewer = new DownloadViewer(loader, "Uninstall", "License_DE.rtf", "License_EN.rtf");
+                var viewer = new DownloadViewer(loader, instance, "License_DE.rtf", "License_EN.rtf");
                 var next = (Button)viewer.Controls.Find("nextButton", true)[0];
+                Control licence = viewer.Controls.Find("wizardPageLicence", true)[0];
                 Control finish = viewer.Controls.Find("wizardPageFinish", true)[0];
                 viewer.Shown += (pSender, pArgs) => next.PerformClick();
-                finish.VisibleChanged += (pSender, pArgs) =>
+                licence.VisibleChanged += (pSender, pArgs) => viewer.BeginInvoke(new Action(() =>
                 {
-                    if (finish.Visible && viewer.Visible)
+                    if (licence.Visible)
                     {
-                        AppDomain.CurrentDomain.SetData("isFinishShown", true);
-                        viewer.BeginInvoke(new Action(viewer.Close));
+                        ((CheckBox)viewer.Controls.Find("licenseAcceptChBx", true)[0]).Checked = true;
+                        next.PerformClick();
+                    }
+                }));
+                finish.VisibleChanged += (pSender, pArgs) => current.SetData("isFinishShown", finish.Visible && viewer.Visible);
+                var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+                timer.Tick += (pSender, pArgs) =>
+                {
+                    Thread installThread = loader.Install == null ? null : loader.Install.InstallThread;
+                    if (true.Equals(current.GetData("isFinishShown")) || (installThread != null && !installThread.IsAlive))
+                    {
+                        timer.Stop();
+                        viewer.Close();
                     }
                 };
                 Application.Run(viewer);
@@ -125,7 +192,7 @@ namespace Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join(60000);
-            AppDomain.CurrentDomain.SetData("state", loader.State);
+            current.SetData("state", loader.State);
         }
     }
 }

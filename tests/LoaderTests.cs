@@ -44,6 +44,12 @@ namespace Tests
         }
 
         [Fact]
+        public void UnreadableConfigExitsWithMinusOne()
+        {
+            Assert.Equal(255, TestHost.Run("MSSQLLoader.exe", "/Version 1999"));
+        }
+
+        [Fact]
         public void UninstallWithoutInstanceExitsWithWrongParameter()
         {
             Assert.Equal((int)FailState.WrongParameter, TestHost.Run("MSSQLLoader.exe", "/Uninstall"));

@@ -35,6 +35,18 @@ namespace Tests
         /// </summary>
         public static int Run(string pExe, string pArguments, string pWorkingDirectory = null)
         {
+            using (Process process = Start(pExe, pArguments, pWorkingDirectory))
+            {
+                Assert.True(process.WaitForExit(120000), pExe + " did not end");
+                return process.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// Starts a program with mono in a folder.
+        /// </summary>
+        public static Process Start(string pExe, string pArguments, string pWorkingDirectory = null)
+        {
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, pExe) + "\" " + pArguments)
             {
                 UseShellExecute = false,
@@ -43,11 +55,7 @@ namespace Tests
             info.EnvironmentVariables["SQLSERVER_STANDIN_DIR"] = StandInDir;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
 
-            using (Process process = Process.Start(info))
-            {
-                Assert.True(process.WaitForExit(120000), pExe + " did not end");
-                return process.ExitCode;
-            }
+            return Process.Start(info);
         }
 
         /// <summary>

@@ -46,7 +46,8 @@ namespace SqlSetup
         }
 
         /// <summary>
-        /// The value of a /NAME=value switch without its quotes, or null when it is absent.
+        /// The value of a /NAME=value switch (its quotes are gone with the command line's parsing),
+        /// or null when it is absent.
         /// </summary>
         private static string Switch(string[] pArgs, string pPrefix)
         {
@@ -54,8 +55,7 @@ namespace SqlSetup
             {
                 if (arg.StartsWith(pPrefix, StringComparison.OrdinalIgnoreCase))
                 {
-                    string value = arg.Substring(pPrefix.Length);
-                    return value.Length > 1 && value.StartsWith("\"") && value.EndsWith("\"") ? value.Substring(1, value.Length - 2) : value;
+                    return arg.Substring(pPrefix.Length);
                 }
             }
 
