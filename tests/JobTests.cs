@@ -140,7 +140,7 @@ namespace Tests
             AddStubsToPath();
             AppDomain domain = AppDomain.CreateDomain(pInstance, null, AppDomain.CurrentDomain.SetupInformation);
             domain.SetData("instance", pInstance);
-            domain.SetData("url", pSiteUrl ?? "http://127.0.0.1:9/");
+            domain.SetData("url", pSiteUrl);
             domain.SetData("folder", m_DownloadFolder);
             domain.DoCallBack(RunWizardInDomain);
             return domain;
@@ -155,11 +155,12 @@ namespace Tests
             AppDomain current = AppDomain.CurrentDomain;
             ControlSystem.MsSqlVersion = "2014";
             ControlSystem.Region = SqlLanguages.En;
-            ControlSystem.Download32En = ControlSystem.Download64En = current.GetData("url") + "SQLEXPR_ENU.exe";
+            string siteUrl = (string)current.GetData("url");
+            ControlSystem.Download32En = ControlSystem.Download64En = (siteUrl ?? "http://127.0.0.1:9/") + "SQLEXPR_ENU.exe";
             ControlSystem.TargetDirectoryPath = (string)current.GetData("folder");
             Environment.CurrentDirectory = current.BaseDirectory;
             string instance = (string)current.GetData("instance");
-            MsSqlLoader loader = current.GetData("url").ToString().EndsWith(":9/") ? new MsSqlLoader(instance, false) : new MsSqlLoader(instance, "pw", false);
+            MsSqlLoader loader = siteUrl == null ? new MsSqlLoader(instance, false) : new MsSqlLoader(instance, "pw", false);
 
             var thread = new Thread(() =>
             {

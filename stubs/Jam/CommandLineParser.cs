@@ -13,16 +13,8 @@ namespace Jam.Utils
         public static string GetParamOption(string pParam)
         {
             string[] args = Environment.GetCommandLineArgs();
-
-            for (int i = 1; i < args.Length - 1; i++)
-            {
-                if (string.Equals(args[i], pParam, StringComparison.OrdinalIgnoreCase))
-                {
-                    return args[i + 1];
-                }
-            }
-
-            return null;
+            int index = IndexOfParam(args, pParam);
+            return index > 0 && index < args.Length - 1 ? args[index + 1] : null;
         }
 
         /// <summary>
@@ -30,17 +22,15 @@ namespace Jam.Utils
         /// </summary>
         public static bool ContainsParam(string pParam)
         {
-            string[] args = Environment.GetCommandLineArgs();
+            return IndexOfParam(Environment.GetCommandLineArgs(), pParam) > 0;
+        }
 
-            for (int i = 1; i < args.Length; i++)
-            {
-                if (string.Equals(args[i], pParam, StringComparison.OrdinalIgnoreCase))
-                {
-                    return true;
-                }
-            }
-
-            return false;
+        /// <summary>
+        /// The position of the parameter after the program's own path, or -1.
+        /// </summary>
+        private static int IndexOfParam(string[] pArgs, string pParam)
+        {
+            return Array.FindIndex(pArgs, 1, pArg => string.Equals(pArg, pParam, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

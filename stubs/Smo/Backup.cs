@@ -83,8 +83,9 @@ namespace Microsoft.SqlServer.Management.Smo
                 {
                     int written = 0;
 
-                    for (int percent = Math.Min(step, 100); ; percent = Math.Min(percent + step, 100))
+                    for (int percent = 0; percent < 100;)
                     {
+                        percent = Math.Min(percent + step, 100);
                         int end = (int)((long)content.Length * percent / 100);
                         target.Write(content, written, end - written);
                         written = end;
@@ -92,11 +93,6 @@ namespace Microsoft.SqlServer.Management.Smo
                         if (PercentComplete != null)
                         {
                             PercentComplete(this, new PercentCompleteEventArgs(percent));
-                        }
-
-                        if (percent == 100)
-                        {
-                            break;
                         }
                     }
                 }

@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 
 namespace Microsoft.SqlServer.Management.Smo
 {
@@ -33,10 +34,7 @@ namespace Microsoft.SqlServer.Management.Smo
                 string[] lines = File.ReadAllLines(RecordFile);
                 m_Password = lines[0];
                 DefaultDatabase = lines[1];
-                for (int i = 2; i < lines.Length; i++)
-                {
-                    m_Credentials.Add(lines[i]);
-                }
+                m_Credentials.AddRange(lines.Skip(2));
             }
         }
 
@@ -102,10 +100,20 @@ namespace Microsoft.SqlServer.Management.Smo
         private readonly Database m_Database;
         private readonly List<string> m_Roles = new List<string>();
 
+        /// <summary>
+        /// A new user, or the stored one when its record exists.
+        /// </summary>
         public User(Database pDatabase, string pName)
         {
             m_Database = pDatabase;
             Name = pName;
+
+            if (File.Exists(FileOf(pDatabase, pName)))
+            {
+                string[] lines = File.ReadAllLines(FileOf(pDatabase, pName));
+                Login = lines[0];
+                m_Roles.AddRange(lines.Skip(1));
+            }
         }
 
         public string Name { get; private set; }

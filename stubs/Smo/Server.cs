@@ -108,7 +108,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public NamedCollection<User> Users
         {
-            get { return new NamedCollection<User>(Parent, pName => File.Exists(User.FileOf(this, pName)) ? new User(this, pName) { Login = File.ReadAllLines(User.FileOf(this, pName))[0] } : null); }
+            get { return new NamedCollection<User>(Parent, pName => File.Exists(User.FileOf(this, pName)) ? new User(this, pName) : null); }
         }
     }
 }
