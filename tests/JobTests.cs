@@ -59,6 +59,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SilentInstallOnAnInstalledInstanceSkipsTheSetupAndCreatesTheUser()
+        {
+            TestHost.Install("EXISTING", "pw", "Sales", new byte[] { 1 });
+
+            // The site has no setup, so a download would end the run with DownloadFailed.
+            using (var site = new TestSite(null))
+            {
+                Assert.Equal((int)FailState.InstallationComplete, RunLoader(site, "/Install /Silent /Instance EXISTING /Password pw /Db Sales /DbUser u /DbUserPwd w"));
+            }
+
+            Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(Environment.MachineName + "\\EXISTING", "u", "w"));
+        }
+
+        [Fact]
         public void SilentUninstallRemovesTheInstance()
         {
             TestHost.Install("GONE", "pw");
@@ -113,6 +127,7 @@ namespace Tests
                 Assert.True(File.Exists(Path.Combine(m_DownloadFolder, "SQLEXPR_ENU.exe")));
                 Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(Environment.MachineName + "\\WIZARDINSTALL", "sa", "pw"));
                 Assert.Contains("name=MSSQLWIZARDINSTALL", File.ReadAllText(Path.Combine(TestHost.StandInDir, "netsh.log")));
+                Assert.Equal(true, domain.GetData("isFinishShown"));
                 Assert.Equal(FailState.InstallationComplete, domain.GetData("state"));
             }
         }
@@ -148,7 +163,7 @@ namespace Tests
 
         /// <summary>
         /// Opens the wizard as Program does and goes through it as a user: Next on the info page,
-        /// the licence accepted, and closes it on the finish page or when the install thread ends.
+        /// the licence accepted, and closes it on the finish page.
         /// </summary>
         private static void RunWizardInDomain()
         {
@@ -181,8 +196,7 @@ namespace Tests
                 var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
                 timer.Tick += (pSender, pArgs) =>
                 {
-                    Thread installThread = loader.Install == null ? null : loader.Install.InstallThread;
-                    if (true.Equals(current.GetData("isFinishShown")) || (installThread != null && !installThread.IsAlive))
+                    if (true.Equals(current.GetData("isFinishShown")))
                     {
                         timer.Stop();
                         viewer.Close();
@@ -190,6 +204,7 @@ namespace Tests
                 };
                 Application.Run(viewer);
             });
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join(60000);

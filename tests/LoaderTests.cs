@@ -44,6 +44,28 @@ namespace Tests
         }
 
         [Fact]
+        public void InstanceCheckAnswersFromTheServicesOfTheInstances()
+        {
+            string root = TestHost.StandInDir + "-check";
+            Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", root);
+
+            try
+            {
+                Assert.Equal(CheckedState.InstallAll, new ControlMsSql("CHECK").ControlIsMsSql());
+
+                Directory.CreateDirectory(Path.Combine(root, "OTHER"));
+                Assert.Equal(CheckedState.InstallInstace, new ControlMsSql("CHECK").ControlIsMsSql());
+
+                Directory.CreateDirectory(Path.Combine(root, "CHECK"));
+                Assert.Equal(CheckedState.InstallNone, new ControlMsSql("CHECK").ControlIsMsSql());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", TestHost.StandInDir);
+            }
+        }
+
+        [Fact]
         public void UnreadableConfigExitsWithMinusOne()
         {
             Assert.Equal(255, TestHost.Run("MSSQLLoader.exe", "/Version 1999"));
