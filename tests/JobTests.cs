@@ -27,14 +27,15 @@ namespace Tests
             string config = File.ReadAllText(Path.Combine(TestHost.Dir, "mssqlinstall", "2014", "InstallationParams.xml"));
             File.WriteAllText(Path.Combine(folder, "InstallationParams.xml"), config.Replace("http://localhost:8014/", pSite.Url));
 
-            AddStubsToPath();
             return TestHost.Run("MSSQLLoader.exe", pArguments + " /EN /DownloadFolder \"" + m_DownloadFolder + "\"", m_DownloadFolder + "-run");
         }
 
         /// <summary>
-        /// Puts the repository's stubs/ (netsh) first on PATH.
+        /// Puts the repository's stubs/ (netsh) first on PATH, then a folder with stubs/sqlcmd
+        /// under the two names that Mono looks up for HandleSaUser's Windows path, as stubs/run
+        /// does.
         /// </summary>
-        private static void AddStubsToPath()
+        static JobTests()
         {
             string stubs = TestHost.Dir;
             while (!File.Exists(Path.Combine(stubs, "stubs", "netsh")))
@@ -42,7 +43,18 @@ namespace Tests
                 stubs = Path.GetDirectoryName(stubs);
             }
 
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            stubs = Path.Combine(stubs, "stubs");
+            string tools = TestHost.StandInDir + "-tools";
+            Directory.CreateDirectory(Path.Combine(tools, "Microsoft SQL Server", "110", "Tools", "Binn"));
+            foreach (string name in new[] { "Microsoft SQL Server/110/Tools/Binn/SQLCMD.exe", @"\Microsoft SQL Server\110\Tools\Binn\SQLCMD.exe" })
+            {
+                using (System.Diagnostics.Process link = System.Diagnostics.Process.Start("ln", "-sf \"" + Path.Combine(stubs, "sqlcmd") + "\" \"" + tools + "/" + name + "\""))
+                {
+                    link.WaitForExit();
+                }
+            }
+
+            Environment.SetEnvironmentVariable("PATH", stubs + ":" + tools + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
         [Fact]
@@ -118,6 +130,28 @@ namespace Tests
         }
 
         [Fact]
+        public void RestoreReplacesTheDatabaseWithTheBackupAndDisablesSa()
+        {
+            string instance = TestHost.Install("JOBRESTORE", "pw", "Sales", new byte[] { 1, 2, 3 });
+            string file = Path.Combine(Path.GetTempPath(), "restore-" + Guid.NewGuid().ToString("N") + ".bak");
+            File.WriteAllBytes(file, new byte[] { 9, 8 });
+
+            // sa is disabled last, just before the result's message box, which the test closes.
+            using (System.Diagnostics.Process loader = TestHost.Start("MSSQLLoader.exe", "/Restore /Instance JOBRESTORE /Password pw /FilePath \"" + file + "\" /Db Sales"))
+            {
+                for (int i = 0; i < 600 && new ManageDatabase().ConnectWithMSSQLAuthentication(instance, "sa", "pw"); i++)
+                {
+                    Thread.Sleep(100);
+                }
+
+                loader.Kill();
+            }
+
+            Assert.Equal(new byte[] { 9, 8 }, File.ReadAllBytes(Path.Combine(TestHost.InstanceFolder("JOBRESTORE"), "Sales.mdf")));
+            Assert.False(new ManageDatabase().ConnectWithMSSQLAuthentication(instance, "sa", "pw"));
+        }
+
+        [Fact]
         public void InstallWizardDownloadsAndRunsTheSetupAfterTheLicenceIsAccepted()
         {
             using (var site = new TestSite(m_Setup, 1000))
@@ -152,7 +186,6 @@ namespace Tests
         /// </summary>
         private AppDomain RunWizard(string pInstance, string pSiteUrl)
         {
-            AddStubsToPath();
             AppDomain domain = AppDomain.CreateDomain(pInstance, null, AppDomain.CurrentDomain.SetupInformation);
             domain.SetData("instance", pInstance);
             domain.SetData("url", pSiteUrl);

@@ -1,6 +1,7 @@
 // Stand-in for SMO's Microsoft.SqlServer.Management.Common: a connection to a stand-in instance
 // (see StandInStore). It opens when the instance folder exists and, with a login, the password is
-// the one stored for that login; it runs only the statements that ManageDatabase.Restore sends.
+// the one stored for that login and the login is not disabled; it runs only the statements that
+// ManageDatabase.Restore sends.
 using System;
 using System.Data.SqlClient;
 using System.IO;
@@ -91,8 +92,8 @@ namespace Microsoft.SqlServer.Management.Common
         #region Methods
 
         /// <summary>
-        /// Opens the connection; throws ConnectionException for a missing instance or a wrong
-        /// login or password.
+        /// Opens the connection; throws ConnectionException for a missing instance, a wrong
+        /// login or password, or a disabled login.
         /// </summary>
         public void Connect()
         {
@@ -105,7 +106,9 @@ namespace Microsoft.SqlServer.Management.Common
             {
                 string loginFile = StandInStore.RecordFile(InstanceFolder, "logins", m_Login);
 
-                if (!File.Exists(loginFile) || File.ReadAllLines(loginFile)[0] != m_Password)
+                // A login that sqlcmd disabled has a record in the disabled sub folder.
+                if (!File.Exists(loginFile) || File.ReadAllLines(loginFile)[0] != m_Password ||
+                    File.Exists(StandInStore.RecordFile(InstanceFolder, "disabled", m_Login)))
                 {
                     throw new ConnectionException(string.Format("Login failed for user '{0}'.", m_Login));
                 }
