@@ -67,7 +67,7 @@ namespace Tests
 
             Assert.Single(Directory.GetFiles(m_DownloadFolder, "SQLEXPR_*_ENU.exe"));
             Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(Environment.MachineName + "\\SILENT", "sa", "p\"q"));
-            Assert.Contains("name=MSSQLSILENT dir=in action=allow", File.ReadAllText(Path.Combine(TestHost.StandInDir, "netsh.log")));
+            Assert.Single(File.ReadAllLines(Path.Combine(TestHost.StandInDir, "netsh.log")), pLine => pLine.Contains("name=MSSQLSILENT dir=in action=allow"));
         }
 
         [Fact]

@@ -23,6 +23,18 @@ namespace Tests
         }
 
         [Fact]
+        public void BackupReturnsFalseAndResetsProgressWhenTheLoginFails()
+        {
+            string server = TestHost.Install("BACKUPFAILTEST", "sa-pw", "Sales", m_Content);
+            var manageDatabase = new ManageDatabase();
+            Assert.False(manageDatabase.ConnectWithMSSQLAuthentication(server, "sa", "wrong"));
+
+            Assert.False(manageDatabase.Backup(Path.GetTempFileName(), "Sales", false));
+
+            Assert.Equal(0, manageDatabase.ProgressValue);
+        }
+
+        [Fact]
         public void RestoreReplacesTheDatabaseWithTheBackup()
         {
             string server = TestHost.Install("RESTORETEST", "sa-pw", "Sales", m_Content);

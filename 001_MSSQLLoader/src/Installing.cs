@@ -120,8 +120,6 @@ namespace MSSQLLoader
   
             // Firewall rules have to be added after the installation process finished. Otherwise SQL service does not start.
             FileDownloader.OnProgressChanged(this, new MsSqlLoaderProgressChangedEventArgs(MssqlLoaderState.Firewall));
-            // Runs twice, so the same rules are added twice.
-            AddFirewallRules();
             AddFirewallRules();
 
             LogWriter.Instance.WriteMessage("MSSQL Express setup finished.");

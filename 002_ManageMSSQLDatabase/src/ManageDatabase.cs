@@ -408,9 +408,7 @@ namespace ManageMSSQLDatabase
             }
             catch (System.Exception)
             {
-                // Errors are rethrown rather than turned into false; the finally block still
-                // resets progress.
-                throw;
+                return false;
             }
             finally
             {
