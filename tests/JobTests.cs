@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -18,19 +19,6 @@ namespace Tests
         private readonly string m_DownloadFolder = Path.Combine(Path.GetTempPath(), "setup-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>
-        /// Runs the loader in a folder whose config downloads from the site.
-        /// </summary>
-        private int RunLoader(TestSite pSite, string pArguments)
-        {
-            string folder = Path.Combine(m_DownloadFolder + "-run", "mssqlinstall", "2014");
-            Directory.CreateDirectory(folder);
-            string config = File.ReadAllText(Path.Combine(TestHost.Dir, "mssqlinstall", "2014", "InstallationParams.xml"));
-            File.WriteAllText(Path.Combine(folder, "InstallationParams.xml"), config.Replace("http://localhost:8014/", pSite.Url));
-
-            return TestHost.Run("MSSQLLoader.exe", pArguments + " /EN /DownloadFolder \"" + m_DownloadFolder + "\"", m_DownloadFolder + "-run");
-        }
-
-        /// <summary>
         /// Puts the repository's stubs/ (netsh) first on PATH, then a folder with stubs/sqlcmd
         /// under the two names that Mono looks up for HandleSaUser's Windows path, as stubs/run
         /// does.
@@ -48,13 +36,26 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(tools, "Microsoft SQL Server", "110", "Tools", "Binn"));
             foreach (string name in new[] { "Microsoft SQL Server/110/Tools/Binn/SQLCMD.exe", @"\Microsoft SQL Server\110\Tools\Binn\SQLCMD.exe" })
             {
-                using (System.Diagnostics.Process link = System.Diagnostics.Process.Start("ln", "-sf \"" + Path.Combine(stubs, "sqlcmd") + "\" \"" + tools + "/" + name + "\""))
+                using (Process link = Process.Start("ln", "-sf \"" + Path.Combine(stubs, "sqlcmd") + "\" \"" + tools + "/" + name + "\""))
                 {
                     link.WaitForExit();
                 }
             }
 
             Environment.SetEnvironmentVariable("PATH", stubs + ":" + tools + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        /// <summary>
+        /// Runs the loader in a folder whose config downloads from the site.
+        /// </summary>
+        private int RunLoader(TestSite pSite, string pArguments)
+        {
+            string folder = Path.Combine(m_DownloadFolder + "-run", "mssqlinstall", "2014");
+            Directory.CreateDirectory(folder);
+            string config = File.ReadAllText(Path.Combine(TestHost.Dir, "mssqlinstall", "2014", "InstallationParams.xml"));
+            File.WriteAllText(Path.Combine(folder, "InstallationParams.xml"), config.Replace("http://localhost:8014/", pSite.Url));
+
+            return TestHost.Run("MSSQLLoader.exe", pArguments + " /EN /DownloadFolder \"" + m_DownloadFolder + "\"", m_DownloadFolder + "-run");
         }
 
         [Fact]
@@ -116,7 +117,7 @@ namespace Tests
             string file = Path.Combine(Path.GetTempPath(), "backup-" + Guid.NewGuid().ToString("N") + ".bak");
 
             // The loader then shows its result in a message box, which the test closes.
-            using (System.Diagnostics.Process loader = TestHost.Start("MSSQLLoader.exe", "/Backup /Instance JOBBACKUP /DbUser sa /DbUserPwd pw /FilePath \"" + file + "\" /Db Sales"))
+            using (Process loader = TestHost.Start("MSSQLLoader.exe", "/Backup /Instance JOBBACKUP /DbUser sa /DbUserPwd pw /FilePath \"" + file + "\" /Db Sales"))
             {
                 for (int i = 0; i < 600 && !(File.Exists(file) && new System.IO.FileInfo(file).Length == content.Length); i++)
                 {
@@ -137,7 +138,7 @@ namespace Tests
             File.WriteAllBytes(file, new byte[] { 9, 8 });
 
             // sa is disabled last, just before the result's message box, which the test closes.
-            using (System.Diagnostics.Process loader = TestHost.Start("MSSQLLoader.exe", "/Restore /Instance JOBRESTORE /Password pw /FilePath \"" + file + "\" /Db Sales"))
+            using (Process loader = TestHost.Start("MSSQLLoader.exe", "/Restore /Instance JOBRESTORE /Password pw /FilePath \"" + file + "\" /Db Sales"))
             {
                 for (int i = 0; i < 600 && new ManageDatabase().ConnectWithMSSQLAuthentication(instance, "sa", "pw"); i++)
                 {

@@ -13,10 +13,9 @@ namespace System.ServiceProcess
     /// </summary>
     internal enum ServiceControllerStatus
     {
-        Stopped = 1,
-        StartPending = 2,
-        StopPending = 3,
-        Running = 4
+        Stopped,
+        StopPending,
+        Running
     }
 
     /// <summary>
@@ -26,7 +25,7 @@ namespace System.ServiceProcess
     {
         #region Fields
 
-        private const string cInstanceServicePrefix = "MSSQL$";
+        internal const string cInstanceServicePrefix = "MSSQL$";
         private const string cBrowserServiceName = "SQLBrowser";
         private readonly string m_ServiceName;
 

@@ -34,7 +34,7 @@ namespace System.Data.Sql
             foreach (string folder in Directory.Exists(StandInStore.Root) ? Directory.GetDirectories(StandInStore.Root) : new string[0])
             {
                 string instanceName = Path.GetFileName(folder);
-                using (var service = new ServiceController("MSSQL$" + instanceName))
+                using (var service = new ServiceController(ServiceController.cInstanceServicePrefix + instanceName))
                 {
                     if (service.Status == ServiceControllerStatus.Running)
                     {
