@@ -59,15 +59,17 @@ namespace Tests
         }
 
         [Fact]
-        public void SilentInstallDownloadsAndRunsTheSetupAndAddsTheFirewallRules()
+        public void SilentInstallRunsTheDownloadedSetupAddsTheFirewallRulesAndCreatesTheDatabaseAndUser()
         {
             using (var site = new TestSite(m_Setup))
             {
-                Assert.Equal((int)FailState.InstallationComplete, RunLoader(site, "/Install /Silent /Instance SILENT /Password \"p\\\"q\""));
+                Assert.Equal((int)FailState.InstallationComplete, RunLoader(site, "/Install /Silent /Instance SILENT /Password \"p\\\"q\" /Db Sales /DbUser u1 /DbUserPwd \"O'k\""));
             }
 
             Assert.Single(Directory.GetFiles(m_DownloadFolder, "SQLEXPR_*_ENU.exe"));
             Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(Environment.MachineName + "\\SILENT", "sa", "p\"q"));
+            Assert.True(File.Exists(Path.Combine(TestHost.InstanceFolder("SILENT"), "Sales.mdf")));
+            Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(Environment.MachineName + "\\SILENT", "u1", "O'k"));
             Assert.Single(File.ReadAllLines(Path.Combine(TestHost.StandInDir, "netsh.log")), pLine => pLine.Contains("name=MSSQLSILENT dir=in action=allow"));
         }
 

@@ -1,3 +1,4 @@
+using System.Data.SqlClient;
 using System.IO;
 using ManageMSSQLDatabase;
 using Xunit;
@@ -53,14 +54,32 @@ namespace Tests
         [Fact]
         public void CreatingUserLeavesALoginThatConnectsWithItsPassword()
         {
-            string server = TestHost.Install("USERTEST", "sa-pw", "Sales", m_Content);
+            string server = TestHost.Install("USERTEST", "sa-pw");
             var manageDatabase = new ManageDatabase();
             manageDatabase.ConnectWithMSSQLAuthentication(server, "sa", "sa-pw");
-            Assert.True(manageDatabase.CreateDatabase("Sales"));
+            Assert.True(manageDatabase.CreateDatabase("Sa]les"));
 
             Assert.True(manageDatabase.CreatingUser("app", "app-pw"));
 
             Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(server, "app", "app-pw"));
+        }
+
+        [Fact]
+        public void SqlConnectionCallsConnectWithTheLoginAndCreateTheDatabaseAndAUser()
+        {
+            string server = TestHost.Install("SQLCONNECTIONTEST", "sa-pw");
+            var manageDatabase = new ManageDatabase();
+            Assert.False(manageDatabase.ConnectViaSqlConnection(server, "sa", "wrong"));
+            Assert.True(manageDatabase.ConnectViaSqlConnection(server, "sa", "sa-pw"));
+
+            Assert.True(manageDatabase.CreateDatabaseViaSqlConnection("Sales"));
+            Assert.True(File.Exists(Path.Combine(TestHost.InstanceFolder("SQLCONNECTIONTEST"), "Sales.mdf")));
+
+            // The database check above could not open, and SqlClient refuses that connection
+            // string again for 5 s; the loader waits instead.
+            SqlConnection.ClearAllPools();
+            Assert.True(manageDatabase.CreateUserViaSqlConnection("Sales", "app", "O'k"));
+            Assert.True(new ManageDatabase().ConnectViaSqlConnection(server, "app", "O'k"));
         }
 
         [Fact]

@@ -11,8 +11,9 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The stand-in SQL Server of the whole test run: a temporary SQLSERVER_STANDIN_DIR, and
-    /// instances made by the stand-in setup as the README makes them.
+    /// The stand-in SQL Server of the whole test run: a temporary SQLSERVER_STANDIN_DIR, its
+    /// network side (stubs/SqlServer) until the run ends, and instances made by the stand-in setup
+    /// as the README makes them.
     /// </summary>
     internal static class TestHost
     {
@@ -20,9 +21,41 @@ namespace Tests
 
         public static readonly string StandInDir = Path.Combine(Path.GetTempPath(), "standin-tests-" + Process.GetCurrentProcess().Id);
 
+        /// <summary>
+        /// The wizard tests' domains share this process: only the first domain starts the server.
+        /// </summary>
         static TestHost()
         {
+            if (Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_DIR") == StandInDir)
+            {
+                return;
+            }
+
             Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", StandInDir);
+            Process server = Start("SqlServer.exe", string.Empty);
+            AppDomain.CurrentDomain.DomainUnload += (pSender, pArgs) => server.Kill();
+
+            for (int i = 0; i < 100 && !server.HasExited && !IsListening(1433); i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            Assert.False(server.HasExited, "The stand-in SQL Server ended; are its ports taken?");
+        }
+
+        private static bool IsListening(int pPort)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", pPort))
+                {
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public static string InstanceFolder(string pInstance)

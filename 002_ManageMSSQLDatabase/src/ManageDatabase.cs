@@ -113,8 +113,8 @@ namespace ManageMSSQLDatabase
 
             if (!isOpen)
             {
-                // Integrated Security stays True, so these credentials are added to a string that
-                // still asks for Windows authentication.
+                // Windows authentication is turned off, so SqlClient sends these credentials.
+                this.m_SqlConnectionStringBuilder.IntegratedSecurity = false;
                 this.m_SqlConnectionStringBuilder.UserID = pLogin;  
                 this.m_SqlConnectionStringBuilder.Password = pPassword; 
 

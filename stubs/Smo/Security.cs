@@ -122,7 +122,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
         internal static string FileOf(Database pDatabase, string pName)
         {
-            return StandInStore.RecordFile(Path.Combine(pDatabase.Parent.InstanceFolder, "users"), pDatabase.Name, pName);
+            return StandInStore.UserFile(pDatabase.Parent.InstanceFolder, pDatabase.Name, pName);
         }
 
         /// <summary>
@@ -131,11 +131,7 @@ namespace Microsoft.SqlServer.Management.Smo
         public void Create()
         {
             m_Database.Parent.ConnectionContext.EnsureOpen();
-            string file = FileOf(m_Database, Name);
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            var lines = new List<string> { Login ?? Name };
-            lines.AddRange(m_Roles);
-            File.WriteAllLines(file, lines);
+            StandInStore.WriteUser(m_Database.Parent.InstanceFolder, m_Database.Name, Name, Login, m_Roles);
         }
 
         public void AddToRole(string pRole)

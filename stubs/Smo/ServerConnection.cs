@@ -102,16 +102,9 @@ namespace Microsoft.SqlServer.Management.Common
                 throw new ConnectionException(string.Format("Instance '{0}' was not found.", ServerInstance));
             }
 
-            if (m_Login != null)
+            if (m_Login != null && !StandInStore.CanLogIn(InstanceFolder, m_Login, m_Password))
             {
-                string loginFile = StandInStore.RecordFile(InstanceFolder, "logins", m_Login);
-
-                // A login that sqlcmd disabled has a record in the disabled sub folder.
-                if (!File.Exists(loginFile) || File.ReadAllLines(loginFile)[0] != m_Password ||
-                    File.Exists(StandInStore.RecordFile(InstanceFolder, "disabled", m_Login)))
-                {
-                    throw new ConnectionException(string.Format("Login failed for user '{0}'.", m_Login));
-                }
+                throw new ConnectionException(string.Format("Login failed for user '{0}'.", m_Login));
             }
 
             IsOpen = true;

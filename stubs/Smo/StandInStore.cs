@@ -1,8 +1,9 @@
 // Stand-in for SQL Server: where the stand-in keeps its instances. Each instance is a folder under
 // SQLSERVER_STANDIN_DIR (default: sqlserver-standin in the temp folder); a database is one file in
-// it, logins, users and credentials are files in its sub folders. Shared by stubs/Smo and
-// stubs/SqlSetup.
+// it, logins, users and credentials are files in its sub folders. Shared by stubs/Smo,
+// stubs/SqlSetup and stubs/SqlServer.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace Microsoft.SqlServer.Management.Smo
@@ -52,9 +53,28 @@ namespace Microsoft.SqlServer.Management.Smo
             return Path.Combine(Path.Combine(pInstanceFolder, pKind), pName);
         }
 
+        /// <summary>
+        /// The file of a database user's record.
+        /// </summary>
+        public static string UserFile(string pInstanceFolder, string pDatabase, string pName)
+        {
+            return RecordFile(Path.Combine(pInstanceFolder, "users"), pDatabase, pName);
+        }
+
         #endregion
 
-        #region Logins
+        #region Logins and users
+
+        /// <summary>
+        /// True when the login's record exists with this password and the login is not disabled
+        /// (sqlcmd writes a record in the disabled sub folder).
+        /// </summary>
+        public static bool CanLogIn(string pInstanceFolder, string pLogin, string pPassword)
+        {
+            string loginFile = RecordFile(pInstanceFolder, "logins", pLogin);
+            return File.Exists(loginFile) && File.ReadAllLines(loginFile)[0] == pPassword &&
+                !File.Exists(RecordFile(pInstanceFolder, "disabled", pLogin));
+        }
 
         /// <summary>
         /// Writes a login: its password on the first line, then its default database and its
@@ -68,6 +88,18 @@ namespace Microsoft.SqlServer.Management.Smo
             lines[0] = pPassword ?? string.Empty;
             lines[1] = pDefaultDatabase ?? string.Empty;
             pCredentials.CopyTo(lines, 2);
+            File.WriteAllLines(file, lines);
+        }
+
+        /// <summary>
+        /// Writes a database user: its login on the first line, then its roles.
+        /// </summary>
+        public static void WriteUser(string pInstanceFolder, string pDatabase, string pName, string pLogin, IEnumerable<string> pRoles)
+        {
+            string file = UserFile(pInstanceFolder, pDatabase, pName);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var lines = new List<string> { pLogin ?? pName };
+            lines.AddRange(pRoles);
             File.WriteAllLines(file, lines);
         }
 
