@@ -89,23 +89,25 @@ namespace SqlServer
                 }
                 else if ((create = m_CreateDatabase.Match(text)).Success)
                 {
-                    string file = StandInStore.DatabaseFile(pInstanceFolder, Unquote(create.Groups[1]));
+                    string name = Unquote(create.Groups[1]);
 
-                    if (File.Exists(file))
+                    if (File.Exists(StandInStore.DatabaseFile(pInstanceFolder, name)))
                     {
-                        throw new StatementException(1801, string.Format("Database '{0}' already exists. Choose a different database name.", Unquote(create.Groups[1])));
+                        throw new StatementException(1801, string.Format("Database '{0}' already exists. Choose a different database name.", name));
                     }
 
-                    File.WriteAllBytes(file, new byte[0]);
+                    File.WriteAllBytes(StandInStore.DatabaseFile(pInstanceFolder, name), new byte[0]);
                 }
                 else if ((create = m_CreateLogin.Match(text)).Success)
                 {
-                    if (File.Exists(StandInStore.RecordFile(pInstanceFolder, "logins", Unquote(create.Groups[1]))))
+                    string name = Unquote(create.Groups[1]);
+
+                    if (File.Exists(StandInStore.RecordFile(pInstanceFolder, "logins", name)))
                     {
-                        throw new StatementException(15025, string.Format("The server principal '{0}' already exists.", Unquote(create.Groups[1])));
+                        throw new StatementException(15025, string.Format("The server principal '{0}' already exists.", name));
                     }
 
-                    StandInStore.WriteLogin(pInstanceFolder, Unquote(create.Groups[1]), create.Groups[2].Value.Replace("''", "'"), Unquote(create.Groups[3]), new string[0]);
+                    StandInStore.WriteLogin(pInstanceFolder, name, create.Groups[2].Value.Replace("''", "'"), Unquote(create.Groups[3]), new string[0]);
                 }
                 else if ((create = m_CreateUser.Match(text)).Success)
                 {
