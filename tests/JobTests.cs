@@ -70,7 +70,52 @@ namespace Tests
             Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(Environment.MachineName + "\\SILENT", "sa", "p\"q"));
             Assert.True(File.Exists(Path.Combine(TestHost.InstanceFolder("SILENT"), "Sales.mdf")));
             Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(Environment.MachineName + "\\SILENT", "u1", "O'k"));
-            Assert.Single(File.ReadAllLines(Path.Combine(TestHost.StandInDir, "netsh.log")), pLine => pLine.Contains("name=MSSQLSILENT dir=in action=allow"));
+            string[] firewall = File.ReadAllLines(Path.Combine(TestHost.StandInDir, "netsh.log"));
+            Assert.Single(firewall, pLine => pLine.Contains("name=MSSQLSILENT dir=in action=allow"));
+            Assert.Contains(firewall, pLine => pLine.EndsWith("name=SQLBrowser dir=in action=allow protocol=UDP localport=1434"));
+        }
+
+        /// <summary>
+        /// The run as Program's /Silent starts it, in this process so that the message box of a
+        /// setup that cannot start can be closed, against a stand-in folder without instances.
+        /// </summary>
+        [Fact]
+        public void SilentInstallFailsWhenTheSetupCannotStartOrInstallsNothing()
+        {
+            string root = TestHost.StandInDir + "-nosetup";
+            string setup = Path.Combine(m_DownloadFolder, "SQLEXPR_ENU.exe");
+            Directory.CreateDirectory(m_DownloadFolder);
+            ControlSystem.Region = SqlLanguages.En;
+            ControlSystem.Download32En = ControlSystem.Download64En = "http://127.0.0.1:9/SQLEXPR_ENU.exe";
+            ControlSystem.TargetDirectoryPath = m_DownloadFolder;
+            Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", root);
+
+            try
+            {
+                File.WriteAllText(setup, "not a program");
+                var loader = new MsSqlLoader("NOSETUP", "pw", true);
+                using (TestHost.CloseWindows())
+                {
+                    loader.DoProcess();
+                }
+
+                Assert.Equal(FailState.InstallationFailed, loader.State);
+                Assert.False(File.Exists(Path.Combine(root, "netsh.log")));
+
+                File.WriteAllText(setup, "#!/bin/sh\nexit 1\n");
+                using (Process chmod = Process.Start("chmod", "+x \"" + setup + "\""))
+                {
+                    chmod.WaitForExit();
+                }
+
+                loader = new MsSqlLoader("NOSETUP", "pw", true);
+                loader.DoProcess();
+                Assert.Equal(FailState.InstallationFailed, loader.State);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", TestHost.StandInDir);
+            }
         }
 
         [Fact]
@@ -185,7 +230,7 @@ namespace Tests
 
         /// <summary>
         /// Runs the wizard for an install from the site, or for an uninstall without one. Its
-        /// handlers stay on the static progress event, so it runs in a domain of its own.
+        /// loader's settings are static, so it runs in a domain of its own.
         /// </summary>
         private AppDomain RunWizard(string pInstance, string pSiteUrl)
         {

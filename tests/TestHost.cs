@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -89,6 +91,28 @@ namespace Tests
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
 
             return Process.Start(info);
+        }
+
+        /// <summary>
+        /// Closes this process's windows every half second until it is disposed, such as a
+        /// message box that a call shows on the test's thread.
+        /// </summary>
+        public static IDisposable CloseWindows()
+        {
+            return new System.Threading.Timer(pState =>
+            {
+                try
+                {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(pForm => pForm.IsHandleCreated).ToArray())
+                    {
+                        form.BeginInvoke(new Action(form.Close));
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // A window opened or closed meanwhile; the next turn sees it.
+                }
+            }, null, 500, 500);
         }
 
         /// <summary>

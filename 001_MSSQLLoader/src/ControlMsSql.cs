@@ -159,11 +159,12 @@ namespace MSSQLLoader
             using (var sqlServiceController = new ServiceController(pService))
             {
                 // Only a stopped or stopping service is started; a running or start-pending one is
-                // left as is, and the start is not awaited.
+                // left as is. A start is awaited up to 30 s, then a TimeoutException is thrown.
                 if (sqlServiceController.Status.Equals(ServiceControllerStatus.Stopped) ||
                     sqlServiceController.Status.Equals(ServiceControllerStatus.StopPending))
                 {
                     sqlServiceController.Start();
+                    sqlServiceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     sqlServiceController.Refresh();
                 }
 

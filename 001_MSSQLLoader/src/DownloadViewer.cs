@@ -591,12 +591,20 @@ namespace MSSQLLoader
         /// </summary>
         private void WizardDownloadCloseFromCancel(object pSender, CancelEventArgs pEventArgs)
         {
-            if (Installing.InstallProcess != null)
+            // The setup can end between HasExited and Kill, which then throws.
+            try
             {
-                if (!Installing.InstallProcess.HasExited)
+                if (Installing.InstallProcess != null)
                 {
-                    Installing.InstallProcess.Kill();
+                    if (!Installing.InstallProcess.HasExited)
+                    {
+                        Installing.InstallProcess.Kill();
+                    }
                 }
+            }
+            catch (InvalidOperationException ex)
+            {
+                LogWriter.Instance.WriteError(ex.Message);
             }
 
             Loader.State = FailState.DownloadFailed;
@@ -678,6 +686,10 @@ namespace MSSQLLoader
 
         protected override void Dispose(bool disposing)
         {
+            // The install or uninstall thread may still raise the static event after the form
+            // is gone.
+            FileDownloader.ProgressChangedData -= InstallerProgressChanges;
+
             if (disposing && components != null)
             {
                 components.Dispose();

@@ -91,10 +91,9 @@ namespace MSSQLLoader
             {
                 MessageBox.Show(@ex.Message, Properties.Resources.InstallResultInstallationFailed, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 SetFailureState(FailState.InstallationFailed);
+                return;
             }
 
-            // Stays 0 if the process could not be started, so a start failure also falls through
-            // to the firewall and instance check after the failure state was already set.
             int lExitCode = 0;
             if (InstallProcess != null)
             {
@@ -132,11 +131,15 @@ namespace MSSQLLoader
             {     
                 LogWriter.Instance.WriteError(string.Format(CultureInfo.InvariantCulture, "Installation of MSSQL and configuration failed. State expected: '{0}' but actual state is '{1}'", CheckedState.InstallNone.ToString(), lCheckState.ToString()));
 
-                // A missing instance right after setup is treated as needing a restart; an
-                // InstallAll result sets no failure state and just returns.
+                // A missing instance right after setup is treated as needing a restart; a
+                // missing product means the installation failed.
                 if (lCheckState == CheckedState.InstallInstace)
                 {
                     SetFailureState(FailState.RestartNeeded);
+                }
+                else
+                {
+                    SetFailureState(FailState.InstallationFailed);
                 }
 
                 return;
@@ -180,8 +183,8 @@ namespace MSSQLLoader
             ControlSystem.PerformNetShell(string.Format(CultureInfo.CurrentCulture, "advfirewall firewall add rule name=\"MSSQL{1}\" dir=in action=allow program=\"{0}\" enable=yes", sqlBinnPath, InstanceName));
 
             // Firewall rule for SQL Browser
-            ControlSystem.PerformNetShell("advfirewall firewall add rule name=\"SQLBrowser\" dir=in action=allow protocol=UDP localport=1433");
-            ControlSystem.PerformNetShell("advfirewall firewall add rule name=\"SQLBrowser\" dir=out action=allow protocol=UDP localport=1433");
+            ControlSystem.PerformNetShell("advfirewall firewall add rule name=\"SQLBrowser\" dir=in action=allow protocol=UDP localport=1434");
+            ControlSystem.PerformNetShell("advfirewall firewall add rule name=\"SQLBrowser\" dir=out action=allow protocol=UDP localport=1434");
         }
 
         private ProcessStartInfo StartNewProzess()
@@ -423,14 +426,17 @@ namespace MSSQLLoader
             try
             {
                 LogWriter.Instance.WriteMessage("The action was cancelled by the user.");
-                // HasExited and Kill can still race with the process ending; the Win32Exception
-                // catch below only covers part of that.
+                // HasExited and Kill can still race with the process ending; Kill then throws.
                 if (InstallProcess != null && !InstallProcess.HasExited)
                 {
                     InstallProcess.Kill();
                 }
             }
             catch (System.ComponentModel.Win32Exception ex)
+            {
+                LogWriter.Instance.WriteError(ex.Message);
+            }
+            catch (InvalidOperationException ex)
             {
                 LogWriter.Instance.WriteError(ex.Message);
             }

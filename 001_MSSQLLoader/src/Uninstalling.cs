@@ -133,9 +133,10 @@ namespace MSSQLLoader
 		}
 
         /// <summary>
-        /// Contains is case-sensitive on the upper-cased instance name. For example, "sqlexpress"
-        /// matches "MSSQL12.SQLEXPRESS" but not a lower-case folder name. Only
-        /// DirectoryNotFoundException is caught; other IO errors reach the uninstall thread.
+        /// A folder is the instance's when its name ends with a dot and the upper-cased instance
+        /// name, case-sensitive. For example, "sqlexpress" matches "MSSQL12.SQLEXPRESS" but not
+        /// "MSSQL12.MYSQLEXPRESS" or a lower-case folder name. An IO error or denied access is
+        /// logged and ends the deleting.
         /// </summary>
         private void DeleteDatabaseFiles(string pPath)
         {
@@ -145,12 +146,17 @@ namespace MSSQLLoader
             {
                 var prefixFolderPath = String.Format(System.Globalization.CultureInfo.CurrentCulture, @"{0}\Microsoft SQL Server", pPath);
                 if (!Directory.Exists(prefixFolderPath)) { return; }
-                foreach (var folder in Directory.GetDirectories(prefixFolderPath).Where(dir => dir.Contains(InstanceName.ToUpperInvariant())))
+                foreach (var folder in Directory.GetDirectories(prefixFolderPath).Where(dir => dir.EndsWith("." + InstanceName.ToUpperInvariant(), StringComparison.Ordinal)))
                 {
                     Directory.Delete(folder, true);
                 }
             }
-            catch (DirectoryNotFoundException ex)
+            catch (IOException ex)
+            {
+                LogWriter.Instance.WriteError(ex.Message);
+                return;
+            }
+            catch (UnauthorizedAccessException ex)
             {
                 LogWriter.Instance.WriteError(ex.Message);
                 return;

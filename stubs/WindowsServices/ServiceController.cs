@@ -90,6 +90,24 @@ namespace System.ServiceProcess
         }
 
         /// <summary>
+        /// Waits until the service has the status, reading its record every 100 ms; throws
+        /// TimeoutException when the time runs out first.
+        /// </summary>
+        public void WaitForStatus(ServiceControllerStatus pDesiredStatus, TimeSpan pTimeout)
+        {
+            DateTime end = DateTime.UtcNow + pTimeout;
+            while (Status != pDesiredStatus)
+            {
+                if (DateTime.UtcNow > end)
+                {
+                    throw new TimeoutException(string.Format(CultureInfo.InvariantCulture, "Service {0} did not reach {1} in time.", m_ServiceName, pDesiredStatus));
+                }
+
+                Threading.Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
         /// Nothing to read again: Status reads the record each time.
         /// </summary>
         public void Refresh()
