@@ -36,7 +36,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RestoreReplacesTheDatabaseWithTheBackup()
+        public void RestoreReplacesTheDatabaseWithTheBackupAndFailsForAMissingDatabase()
         {
             string server = TestHost.Install("RESTORETEST", "sa-pw", "Sales", m_Content);
             string file = Path.GetTempFileName();
@@ -49,10 +49,16 @@ namespace Tests
             Assert.True(manageDatabase.Restore(file, server + "\\Sales"));
 
             Assert.Equal(m_Content, File.ReadAllBytes(database));
+
+            // The database cannot be brought back online either; the error's message box is closed.
+            using (TestHost.CloseWindows())
+            {
+                Assert.False(manageDatabase.Restore(file, server + "\\Missing"));
+            }
         }
 
         [Fact]
-        public void CreatingUserLeavesALoginThatConnectsWithItsPassword()
+        public void CreatingUserLeavesALoginThatConnectsWithItsPasswordAndFailsAfterAFailedConnect()
         {
             string server = TestHost.Install("USERTEST", "sa-pw");
             var manageDatabase = new ManageDatabase();
@@ -62,6 +68,11 @@ namespace Tests
             Assert.True(manageDatabase.CreatingUser("app", "app-pw"));
 
             Assert.True(new ManageDatabase().ConnectWithMSSQLAuthentication(server, "app", "app-pw"));
+
+            var failed = new ManageDatabase();
+            Assert.False(failed.ConnectWithMSSQLAuthentication(server, "sa", "wrong"));
+            Assert.False(failed.CreateDatabase("Sales"));
+            Assert.False(failed.CreatingUser("app", "app-pw"));
         }
 
         [Fact]
@@ -83,12 +94,14 @@ namespace Tests
         }
 
         [Fact]
-        public void ConnectWithMSSQLAuthenticationFailsForAnEmptyOrWrongPassword()
+        public void ConnectFailsForAnEmptyOrWrongPasswordAndWithWindowsAuthenticationForAMissingInstance()
         {
             string server = TestHost.Install("CONNECTTEST", "sa-pw");
 
             Assert.False(new ManageDatabase().ConnectWithMSSQLAuthentication(server, "sa", string.Empty));
             Assert.False(new ManageDatabase().ConnectWithMSSQLAuthentication(server, "sa", "wrong"));
+            Assert.True(new ManageDatabase().ConnectWithWindowsAuthentication(server));
+            Assert.False(new ManageDatabase().ConnectWithWindowsAuthentication(server + "MISSING"));
         }
     }
 }

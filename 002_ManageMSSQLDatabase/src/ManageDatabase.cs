@@ -85,8 +85,8 @@ namespace ManageMSSQLDatabase
                 this.m_Conenction.ServerInstance = sqlInstance;
                 this.m_Server = new Server(this.m_Conenction);
 
-                // The Initialize result is ignored here, unlike the SQL authentication path; only
-                // a SqlException turns into false.
+                // The Initialize result is ignored here, unlike the SQL authentication path; a
+                // SqlException or a ConnectionException turns into false.
                 this.m_Server.Initialize();
 
                 this.m_Conenction.Connect();
@@ -96,6 +96,10 @@ namespace ManageMSSQLDatabase
                 return isOpen;
             }
             catch (SqlException)
+            {
+                return false;
+            }
+            catch (ConnectionException)
             {
                 return false;
             }
@@ -190,6 +194,10 @@ namespace ManageMSSQLDatabase
                 }
             }
             catch (SqlException)
+            {
+                return false;
+            }
+            catch (ConnectionException)
             {
                 return false;
             }
@@ -338,6 +346,14 @@ namespace ManageMSSQLDatabase
             {
                 return false;
             }
+            catch (SmoException)
+            {
+                return false;
+            }
+            catch (ConnectionException)
+            {
+                return false;
+            }
         }
 
         public void HandleSaUser(string sqlInstance, bool enable)
@@ -435,8 +451,15 @@ namespace ManageMSSQLDatabase
             catch (ConnectionException ex)
             {
                 // Only ConnectionException is caught; a failure here tries to bring the database
-                // back online before showing the error.
-                this.m_Conenction.ExecuteNonQuery("ALTER DATABASE [" + dbName.Replace("]", "]]") + "] SET ONLINE");
+                // back online before showing the error, and a failure of that try is dropped.
+                try
+                {
+                    this.m_Conenction.ExecuteNonQuery("ALTER DATABASE [" + dbName.Replace("]", "]]") + "] SET ONLINE");
+                }
+                catch (ConnectionException)
+                {
+                }
+
                 MessageBox.Show(ex.ToString());
                 return false;
             }

@@ -7,6 +7,14 @@ using Microsoft.SqlServer.Management.Common;
 namespace Microsoft.SqlServer.Management.Smo
 {
     /// <summary>
+    /// The base of SMO's failed-operation exceptions; the stand-in's objects fail with
+    /// ConnectionException or an IO exception instead.
+    /// </summary>
+    public class SmoException : Exception
+    {
+    }
+
+    /// <summary>
     /// Objects of one kind, looked up by name; the indexer gives null for a missing one.
     /// </summary>
     public class NamedCollection<T> where T : class
