@@ -90,20 +90,14 @@ namespace System.ServiceProcess
         }
 
         /// <summary>
-        /// Waits until the service has the status, reading its record every 100 ms; throws
-        /// TimeoutException when the time runs out first.
+        /// Start records the status before it returns, so there is nothing to wait for: throws
+        /// TimeoutException when the service does not have the status.
         /// </summary>
         public void WaitForStatus(ServiceControllerStatus pDesiredStatus, TimeSpan pTimeout)
         {
-            DateTime end = DateTime.UtcNow + pTimeout;
-            while (Status != pDesiredStatus)
+            if (Status != pDesiredStatus)
             {
-                if (DateTime.UtcNow > end)
-                {
-                    throw new TimeoutException(string.Format(CultureInfo.InvariantCulture, "Service {0} did not reach {1} in time.", m_ServiceName, pDesiredStatus));
-                }
-
-                Threading.Thread.Sleep(100);
+                throw new TimeoutException(string.Format(CultureInfo.InvariantCulture, "Service {0} did not reach {1} in {2}.", m_ServiceName, pDesiredStatus, pTimeout));
             }
         }
 
