@@ -178,7 +178,7 @@ namespace MSSQLLoader
         {
             try
             {
-                return CopyAllInstanceNameToAnList();
+                return CopyAllInstanceNamesToList();
             }
             catch
             {
@@ -186,7 +186,7 @@ namespace MSSQLLoader
             }
         }
 
-        private ArrayList CopyAllInstanceNameToAnList()
+        private ArrayList CopyAllInstanceNamesToList()
         {
             DataTable sqlInstance = SqlDataSourceEnumerator.Instance.GetDataSources();
 

@@ -24,7 +24,7 @@ namespace MSSQLLoader
         /// is skipped. It is read once, when the form is built, so a file that appears later does
         /// not change it.
         /// </summary>
-        private readonly bool m_IsDownload = System.IO.File.Exists(
+        private readonly bool m_IsDownloaded = System.IO.File.Exists(
        System.IO.Path.Combine(ControlSystem.TargetDirectoryPath, ControlSystem.InstallerFileName));
 
         public DownloadViewer(MsSqlLoader pLoader, String pWindowTitle, string pLicenceRtfFileNameDe, string pLicenceRtfFileNameEn)
@@ -295,8 +295,8 @@ namespace MSSQLLoader
                     speedlbl.Text = Resources.TransferRate;
                     receivedMBlbl.Text = Resources.Downloaded;
                     fileSizeValuelbl.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0} MB", pArgs.TotalMb);
-                    durationValuelbl.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}", FormatTime(pArgs.Duration));
-                    speedValuelbl.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}", FormatterSpeed(pArgs.Speed));
+                    durationValuelbl.Text = FormatTime(pArgs.Duration);
+                    speedValuelbl.Text = FormatSpeed(pArgs.Speed);
                     // The percentage shown is the bar value from the previous event, since the bar
                     // is set only after this block.
                     receivedMBValuelbl.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0} MB ({1}%)", pArgs.ReceivedMb, m_DownloadPb.Value);
@@ -340,23 +340,23 @@ namespace MSSQLLoader
         /// "2 MB/s", while exactly 1024 stays "1024 KB/s". The decimal separator follows the
         /// current culture.
         /// </summary>
-        private static string FormatterSpeed(double pDuration)
+        private static string FormatSpeed(double pSpeed)
         {
-            var result = pDuration / 1024;
+            var result = pSpeed / 1024;
 
             if (result > 1)
             {
                 return Math.Round(result, 1) + " MB/s";
             }
 
-            result = Math.Round(pDuration, 1);
+            result = Math.Round(pSpeed, 1);
 
             return result + " KB/s";
         }
 
         private void WizardPageDownloadShowFromNext(object pSender, EventArgs pEventArgs)
         {
-            if (m_IsDownload)
+            if (m_IsDownloaded)
             {
                 wizardDownload.NextTo(wizardPageLicence);
             }
@@ -390,7 +390,7 @@ namespace MSSQLLoader
 
         private void WizardPageDownloadShowFromBack(object pSender, EventArgs pEventArgs)
         {
-            if (m_IsDownload)
+            if (m_IsDownloaded)
             {
                 wizardDownload.NextTo(wizardPageInfo);
             }

@@ -74,7 +74,7 @@ namespace MSSQLLoader
                 LogWriter.Instance.WriteMessage("--------------------------------");
       
                 // start process
-                InstallProcess = Process.Start(StartNewProzess());
+                InstallProcess = Process.Start(CreateSetupStartInfo());
 
                 // read output of process output and observe process end
                 while (InstallProcess != null && !InstallProcess.StandardOutput.EndOfStream)
@@ -89,7 +89,7 @@ namespace MSSQLLoader
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
-                MessageBox.Show(@ex.Message, Properties.Resources.InstallResultInstallationFailed, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, Properties.Resources.InstallResultInstallationFailed, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 SetFailureState(FailState.InstallationFailed);
                 return;
             }
@@ -129,7 +129,7 @@ namespace MSSQLLoader
 
             if (lCheckState != CheckedState.InstallNone)    // Check if instanz is found
             {     
-                LogWriter.Instance.WriteError(string.Format(CultureInfo.InvariantCulture, "Installation of MSSQL and configuration failed. State expected: '{0}' but actual state is '{1}'", CheckedState.InstallNone.ToString(), lCheckState.ToString()));
+                LogWriter.Instance.WriteError(string.Format(CultureInfo.InvariantCulture, "Installation of MSSQL and configuration failed. State expected: '{0}' but actual state is '{1}'", CheckedState.InstallNone, lCheckState));
 
                 // A missing instance right after setup is treated as needing a restart; a
                 // missing product means the installation failed.
@@ -159,7 +159,7 @@ namespace MSSQLLoader
             }
             else
             {
-                InstallatinComplete();
+                InstallationComplete();
             }
         }
 
@@ -187,7 +187,7 @@ namespace MSSQLLoader
             ControlSystem.PerformNetShell("advfirewall firewall add rule name=\"SQLBrowser\" dir=out action=allow protocol=UDP localport=1434");
         }
 
-        private ProcessStartInfo StartNewProzess()
+        private ProcessStartInfo CreateSetupStartInfo()
         {
             var processStartInfo = new ProcessStartInfo
             {
@@ -391,10 +391,10 @@ namespace MSSQLLoader
 
         private void CreateUserSuccess()
         {
-            InstallatinComplete();
+            InstallationComplete();
         }
 
-        private void InstallatinComplete()
+        private void InstallationComplete()
         {
             m_ParentLoader.State = FailState.InstallationComplete;
             FileDownloader.OnProgressChanged(this, new MsSqlLoaderProgressChangedEventArgs(MssqlLoaderState.Done));

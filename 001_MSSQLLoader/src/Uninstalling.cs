@@ -9,15 +9,15 @@ namespace MSSQLLoader
 	/// <summary>
 	/// Runs SQL Server setup with /ACTION=Uninstall for one instance, then deletes leftover
 	/// instance folders under both Program Files folders. The result goes to the parent loader's
-	/// State and to FileDownloader progress events. TargetFile is computed at construction, so
+	/// State and to FileDownloader progress events. The setup path is computed at construction, so
 	/// ControlSystem.TargetDirectoryPath and InstallerFileName must already be set.
 	/// </summary>
 	public class Uninstalling
 	{
         /// <summary>
-        /// Targetfile
+        /// The downloaded setup program.
         /// </summary>
-        private String TargetFile = Path.Combine(ControlSystem.TargetDirectoryPath, ControlSystem.InstallerFileName);
+        private readonly String m_TargetFile = Path.Combine(ControlSystem.TargetDirectoryPath, ControlSystem.InstallerFileName);
         /// <summary>
         /// Lets the application wait until msql has performed changes
         /// </summary>
@@ -44,19 +44,17 @@ namespace MSSQLLoader
         }
         
         /// <summary>
-        /// Starts uninstall proceedue
+        /// Starts the uninstall procedure
         /// Calls Threads via Start()
         /// </summary>
 		public void StartUninstall()
 		{
+            LogWriter.Instance.WriteMessage("Starting to uninstall MSSQL...");
 			// Resulting arguments with NoGui: /ACTION=Uninstall /Q /FEATURES=SQL,AS,RS,IS,Tools
 			// /INSTANCENAME="NAME" /IACCEPTSQLSERVERLICENSETERMS=1 /HIDECONSOLE. Each part ends
 			// with a space except the last.
-			const string INSTALL_SQL_REDIST = @"/ACTION=Uninstall ";
-
-            LogWriter.Instance.WriteMessage("Starting to uninstall MSSQL...");
-			var info = new ProcessStartInfo { FileName = TargetFile };
-			info.Arguments += INSTALL_SQL_REDIST;
+			var info = new ProcessStartInfo { FileName = m_TargetFile };
+			info.Arguments += "/ACTION=Uninstall ";
             if (NoGui)
             {
                 info.Arguments += "/Q ";
@@ -114,7 +112,7 @@ namespace MSSQLLoader
 		{
 			// Without the setup file nothing starts: UninstallThread stays null and State is not
 			// changed here.
-			if (!File.Exists(TargetFile))
+			if (!File.Exists(m_TargetFile))
 			{
 				return;
 			}
@@ -124,7 +122,7 @@ namespace MSSQLLoader
 		}
 
         /// <summary>
-        /// Method for deleting remainging database files on your hard drive
+        /// Method for deleting remaining database files on your hard drive
         /// </summary>
 		private void DeleteRemainingDatabaseFiles()
 		{
