@@ -7,12 +7,10 @@ namespace ManageMSSQLDatabase
     {
         public static Database CheckingIfDatabaseExists(Server server, string databaseName)
         {
-            Server currentInstance = server;
-
             // A null server is treated as "database not found" and gives null instead of throwing.
-            if (currentInstance != null && currentInstance.Databases.Contains(databaseName))
+            if (server != null && server.Databases.Contains(databaseName))
             {
-                return currentInstance.Databases[databaseName];
+                return server.Databases[databaseName];
             }
             else
             {

@@ -23,7 +23,7 @@ namespace ManageMSSQLDatabase
         /// </summary>
         private SqlConnectionStringBuilder m_SqlConnectionStringBuilder;
 
-        private ServerConnection m_Conenction;
+        private ServerConnection m_Connection;
 
         private Server m_Server;
 
@@ -49,8 +49,8 @@ namespace ManageMSSQLDatabase
             {
                 try
                 {
-                    this.m_Conenction = new ServerConnection(pSqlInstance, pLogin, pPassword);
-                    this.m_Server = new Server(this.m_Conenction);
+                    this.m_Connection = new ServerConnection(pSqlInstance, pLogin, pPassword);
+                    this.m_Server = new Server(this.m_Connection);
 
                     if (!this.m_Server.Initialize())
                     {
@@ -59,9 +59,9 @@ namespace ManageMSSQLDatabase
 
                     // Opening and then cancelling only proves the credentials work; m_Server keeps
                     // the connection for later SMO calls.
-                    this.m_Conenction.Connect();
-                    bool isOpen = this.m_Conenction.IsOpen;
-                    this.m_Conenction.Cancel();
+                    this.m_Connection.Connect();
+                    bool isOpen = this.m_Connection.IsOpen;
+                    this.m_Connection.Cancel();
 
                     return isOpen;
                 }
@@ -80,18 +80,18 @@ namespace ManageMSSQLDatabase
         {
             try
             {
-                this.m_Conenction = new ServerConnection();
+                this.m_Connection = new ServerConnection();
 
-                this.m_Conenction.ServerInstance = sqlInstance;
-                this.m_Server = new Server(this.m_Conenction);
+                this.m_Connection.ServerInstance = sqlInstance;
+                this.m_Server = new Server(this.m_Connection);
 
                 // The Initialize result is ignored here, unlike the SQL authentication path; a
                 // SqlException or a ConnectionException turns into false.
                 this.m_Server.Initialize();
 
-                this.m_Conenction.Connect();
-                bool isOpen = this.m_Conenction.IsOpen;
-                this.m_Conenction.Cancel();
+                this.m_Connection.Connect();
+                bool isOpen = this.m_Connection.IsOpen;
+                this.m_Connection.Cancel();
 
                 return isOpen;
             }
@@ -111,9 +111,7 @@ namespace ManageMSSQLDatabase
             // only used if that fails.
             this.m_SqlConnectionStringBuilder = new SqlConnectionStringBuilder(string.Format(CultureInfo.CurrentCulture, "Data Source={0};Initial Catalog=master;Integrated Security=True", pSqlInstance));
 
-            string connectionString = this.m_SqlConnectionStringBuilder.ConnectionString; 
-
-            bool isOpen = this.OpenConnection(connectionString); 
+            bool isOpen = this.OpenConnection(this.m_SqlConnectionStringBuilder.ConnectionString);
 
             if (!isOpen)
             {
@@ -122,9 +120,7 @@ namespace ManageMSSQLDatabase
                 this.m_SqlConnectionStringBuilder.UserID = pLogin;  
                 this.m_SqlConnectionStringBuilder.Password = pPassword; 
 
-                connectionString = this.m_SqlConnectionStringBuilder.ConnectionString; 
-
-                isOpen = this.OpenConnection(connectionString);
+                isOpen = this.OpenConnection(this.m_SqlConnectionStringBuilder.ConnectionString);
             }
 
             return isOpen;
@@ -151,11 +147,11 @@ namespace ManageMSSQLDatabase
         {
             // Requires a prior successful Connect call; with no connection both fields are null
             // and this throws.
-            this.m_Conenction.Disconnect();
+            this.m_Connection.Disconnect();
             this.m_Server.ConnectionContext.Disconnect();
 
             this.m_Server = null;
-            this.m_Conenction = null;
+            this.m_Connection = null;
         }
 
         public bool CreateDatabase(string pDatabaseName)
@@ -314,31 +310,31 @@ namespace ManageMSSQLDatabase
                 // db_owner gives the new user full control of this one database only.
                 dbUser.AddToRole("db_owner");
 
-                Credential credential1 = this.m_Server.Credentials["windowsCredential"];
+                Credential windowsCredential = this.m_Server.Credentials["windowsCredential"];
 
-                if (credential1 != null)
+                if (windowsCredential != null)
                 {
-                    credential1.Drop();
+                    windowsCredential.Drop();
                 }
 
-                credential1 = new Credential(this.m_Server, "windowsCredential");
-                credential1.Identity = Environment.UserDomainName;
-                credential1.Create();
+                windowsCredential = new Credential(this.m_Server, "windowsCredential");
+                windowsCredential.Identity = Environment.UserDomainName;
+                windowsCredential.Create();
 
                 login.AddCredential("windowsCredential");
                login.Alter();
 
                 string tempName = this.m_Server.Name;
 
-                // The admin connection is abandoned here; afterwards m_Conenction belongs to the
+                // The admin connection is abandoned here; afterwards m_Connection belongs to the
                 // new user, so later calls run with that user's rights.
-                this.m_Conenction.Cancel();
+                this.m_Connection.Cancel();
 
-                this.m_Conenction = new ServerConnection(tempName, userName, password);
+                this.m_Connection = new ServerConnection(tempName, userName, password);
 
-                this.m_Conenction.Connect();
-                bool isOpen = this.m_Conenction.IsOpen;
-                this.m_Conenction.Cancel();
+                this.m_Connection.Connect();
+                bool isOpen = this.m_Connection.IsOpen;
+                this.m_Connection.Cancel();
 
                 return isOpen;
             }
@@ -416,7 +412,7 @@ namespace ManageMSSQLDatabase
                 // The event fires every 10 percent, so ProgressValue steps 10, 20 and so on up to
                 // 100.
                 sqlBackup.PercentCompleteNotification = 10;
-                sqlBackup.PercentComplete += new PercentCompleteEventHandler(this.ProgressEventHandler);
+                sqlBackup.PercentComplete += this.ProgressEventHandler;
 
                 sqlBackup.SqlBackup(this.m_Server);
 
@@ -442,9 +438,9 @@ namespace ManageMSSQLDatabase
             {
                 // Taking the database offline with immediate rollback cuts off other sessions so
                 // the restore can get exclusive access.
-                this.m_Conenction.ExecuteNonQuery("ALTER DATABASE [" + dbName.Replace("]", "]]") + "] SET OFFLINE WITH ROLLBACK IMMEDIATE");
-                this.m_Conenction.ExecuteNonQuery("RESTORE DATABASE [" + dbName.Replace("]", "]]") + "] FROM  DISK = N'" + (fileNameWithPath ?? string.Empty).Replace("'", "''") + "' WITH  FILE = 1,  NOUNLOAD,  STATS = 10");
-                this.m_Conenction.ExecuteNonQuery("ALTER DATABASE [" + dbName.Replace("]", "]]") + "] SET ONLINE");
+                this.m_Connection.ExecuteNonQuery("ALTER DATABASE [" + dbName.Replace("]", "]]") + "] SET OFFLINE WITH ROLLBACK IMMEDIATE");
+                this.m_Connection.ExecuteNonQuery("RESTORE DATABASE [" + dbName.Replace("]", "]]") + "] FROM  DISK = N'" + (fileNameWithPath ?? string.Empty).Replace("'", "''") + "' WITH  FILE = 1,  NOUNLOAD,  STATS = 10");
+                this.m_Connection.ExecuteNonQuery("ALTER DATABASE [" + dbName.Replace("]", "]]") + "] SET ONLINE");
 
                 return true;
             }
@@ -454,7 +450,7 @@ namespace ManageMSSQLDatabase
                 // back online before showing the error, and a failure of that try is dropped.
                 try
                 {
-                    this.m_Conenction.ExecuteNonQuery("ALTER DATABASE [" + dbName.Replace("]", "]]") + "] SET ONLINE");
+                    this.m_Connection.ExecuteNonQuery("ALTER DATABASE [" + dbName.Replace("]", "]]") + "] SET ONLINE");
                 }
                 catch (ConnectionException)
                 {
